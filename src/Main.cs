@@ -9,6 +9,8 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(ChatCommands.Main), "ChatCommands Plus", "1.0.0", "ChatCommands")]
+
 namespace ChatCommands;
 
 using BeetleUtils = BeetleUtils.BeetleUtils;
