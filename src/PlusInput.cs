@@ -55,7 +55,7 @@ public static class PlusInput
 
     /// <summary>The key went down this frame with exactly its modifiers held.</summary>
     public static bool Pressed(string key) => Valid(key, out var shortcut)
-        && Input.GetKeyDown(System.Enum.Parse<KeyCode>(shortcut.Key)) && Held(System.Enum.Parse<KeyCode>(shortcut.Key)) == shortcut;
+        && System.Enum.Parse<KeyCode>(shortcut.Key) is var code && Input.GetKeyDown(code) && Held(code) == shortcut;
 
     public static bool EventPressed(string key) => Event.current.type == EventType.KeyDown && Valid(key, out var shortcut)
         && shortcut == new Shortcut(GuiKeyName(Event.current.keyCode), Event.current.control, Event.current.alt, Event.current.shift);
