@@ -8,7 +8,7 @@ public class ChatCommand
     public string Name;
     public string Description;
     private readonly System.Action<string[], string> _execute;
-    private readonly System.Action _Update;
+    private readonly System.Action _update;
 
     /// <summary>
     /// The args count is accepted but never stored or checked; argument validation belongs to the
@@ -19,7 +19,7 @@ public class ChatCommand
         this.Name = name;
         this.Description = description;
         this._execute = execute;
-        this._Update = Update;
+        this._update = Update;
     }
 
     public void Execute(string[] args, string player)
@@ -33,6 +33,6 @@ public class ChatCommand
     /// </summary>
     public void Update()
     {
-        _Update?.Invoke();
+        _update?.Invoke();
     }
 }
