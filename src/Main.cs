@@ -286,9 +286,9 @@ public class Main : MelonMod
             if (!PlusInput.EventPressed(binding.Key) || PlusInput.Conflict(binding.Key, "binding") != null) continue;
             if (!resolved.TryGetValue(binding, out var action) && !Resolve(binding.Command, out action, out var reason))
             { status = reason; return; }
-            resolved[binding] = action; var captured = action; var capturedKey = binding.Key;
+            resolved[binding] = action;
             // Run the binding from the next Update rather than from the IMGUI callback.
-            localQueue.Enqueue(() => Fire(capturedKey, captured));
+            localQueue.Enqueue(() => Fire(binding.Key, action));
             e.Use(); return;
         }
     }
