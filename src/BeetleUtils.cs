@@ -1,8 +1,8 @@
+using ChatCommands;
 using Il2Cpp;
 using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
-using CommandPolicy = ChatCommands.CommandPolicy;
 
 namespace BeetleUtils;
 

@@ -144,11 +144,11 @@ public class Main : MelonMod
         }
     }
 
-        /// <summary>
-        /// A validator returns null to accept the arguments or a message explaining the rejection;
-        /// it is consulted only for key bindings and menu text, not for chat commands.
-        /// </summary>
-        public void RegisterValidator(string name, System.Func<string[], string> validator)
+    /// <summary>
+    /// A validator returns null to accept the arguments or a message explaining the rejection;
+    /// it is consulted only for key bindings and menu text, not for chat commands.
+    /// </summary>
+    public void RegisterValidator(string name, System.Func<string[], string> validator)
     {
         validators[name] = validator;
     }
